@@ -138,7 +138,7 @@ public sealed class ViewerConnection : IAsyncDisposable
                 case SrpChallenge c when password is not null && srp is null:
                     // The channel binding ties the SRP proof to this TLS session, so the proof
                     // cannot be used over another link.
-                    srp = new SrpAuth.Client(tls.ChannelBinding(client: true));
+                    srp = new SrpAuth.Client(tls.ChannelBinding(weAreViewer: true));
                     var (aClient, m1) = srp.Respond(password, c.Salt, c.B);
                     await Wire.SendAuth(_mux, new SrpResponse(aClient, m1));
                     continue;
