@@ -59,7 +59,8 @@ public sealed class ViewerConnection : IAsyncDisposable
             // The mux is started only after the certificate check passes. It must run before
             // AuthenticateAsync, because auth replies reach _authInbox only through OnMessage.
             conn._mux.Start();
-            await conn.AuthenticateAsync(ticket, password, tls, ct);
+            try { await conn.AuthenticateAsync(ticket, password, tls, ct); }
+            finally { conn._authJudged.TrySetResult(); }
             return conn;
         }
         catch
@@ -81,6 +82,11 @@ public sealed class ViewerConnection : IAsyncDisposable
     /// Volatile because it is written on the authenticating task and read on the mux reader.
     /// </summary>
     private volatile bool _authenticated;
+    /// <summary>
+    /// Completes once AuthenticateAsync has judged the AuthResult; the mux reader waits on it after
+    /// delivering one, so what the host sends right after the result is not dropped as pre-auth.
+    /// </summary>
+    private readonly TaskCompletionSource _authJudged = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
     public SecureSession Tls { get; }
     public HostInfo? Host { get; private set; }
@@ -171,7 +177,10 @@ public sealed class ViewerConnection : IAsyncDisposable
             // After authentication, messages on the auth channel are ignored. Messages that fail
             // to deserialize are always dropped.
             if (!_authenticated && Wire.Deserialize<AuthMessage>(data.Span) is { } m)
+            {
                 _authInbox.Writer.TryWrite(m);
+                if (m is AuthResult) return new ValueTask(_authJudged.Task);
+            }
             return ValueTask.CompletedTask;
         }
         // Every other channel is dropped until authentication completes, so no handler sees
