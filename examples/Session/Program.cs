@@ -54,8 +54,7 @@ try
         attempt = ("direct", direct, TimeSpan.Zero, ct => Connector.ConnectDirectAsync(direct, ct));
     }
 
-    var link = await Connector.RaceAsync([attempt], TimeSpan.FromSeconds(20), deadline.Token)
-        ?? throw new IOException("No connection could be made.");
+    var link = await Connector.RaceAsync([attempt], TimeSpan.FromSeconds(20), deadline.Token);
     Console.WriteLine($"viewer: connected by {link.Transport} to {link.Remote}");
     // A host keeps one replay cache for every session it serves.
     var host = RunHostAsync(await hostNetwork, hostIdentity, serverKey.ExportSubjectPublicKeyInfoPem(), password,

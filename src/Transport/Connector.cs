@@ -115,6 +115,9 @@ public static class Connector
     ///
     /// A connection that a losing attempt managed to make after the winner came in is
     /// closed rather than leaked.
+    ///
+    /// With no winner it throws: OperationCanceledException when the caller cancelled, else
+    /// IOException, whether every attempt failed or the timeout came first.
     /// </summary>
     public static async Task<EstablishedLink> RaceAsync(
         IEnumerable<(string Transport, string Remote, TimeSpan Delay, Func<CancellationToken, Task<Stream>> Connect)> attempts,
@@ -173,7 +176,8 @@ public static class Connector
             t => { foreach (var loser in tasks) if (loser.IsCompletedSuccessfully && loser.Result is not null) loser.Result.Stream.Dispose(); },
             TaskScheduler.Default);
 
-        return winner!;
+        if (winner is null) ct.ThrowIfCancellationRequested();
+        return winner ?? throw new IOException("Asnjë lidhje me pajisjen nuk u arrit.");
     }
 
     private static async Task<string?> ReadLineAsync(Stream s, CancellationToken ct)

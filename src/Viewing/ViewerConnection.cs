@@ -227,9 +227,13 @@ public sealed class ViewerConnection : IAsyncDisposable
             case Channel.File:
                 // Clipboard syncs and file transfers can run for a long time, and a
                 // transfer legitimately writes to disk and waits on the user, so they
-                // are dispatched without holding the mux reader.
+                // are dispatched without holding the mux reader. They run one after another, in
+                // order, on a copy, since the reader reuses its buffer for the next message.
                 if (OnDataChannel is not null)
-                    return Isolated(ch, type, data);
+                {
+                    var copy = data.ToArray();
+                    _dataChannels = _dataChannels.ContinueWith(_ => Isolated(ch, type, copy).AsTask(), TaskScheduler.Default).Unwrap();
+                }
                 return ValueTask.CompletedTask;
         }
         return ValueTask.CompletedTask;
@@ -238,6 +242,10 @@ public sealed class ViewerConnection : IAsyncDisposable
     /// <summary>Isolated from the reader: if a transfer handler throws, losing that
     /// transfer must not take down the session it rides on. See <see cref="OnMessage"/>.</summary>
     public Action<string>? OnDataChannelError { get; set; }
+
+    /// <summary>The last Clipboard/File handler queued; each next one starts after it. Only the mux
+    /// reader sets it.</summary>
+    private Task _dataChannels = Task.CompletedTask;
 
     private async ValueTask Isolated(Channel ch, byte type, ReadOnlyMemory<byte> data)
     {

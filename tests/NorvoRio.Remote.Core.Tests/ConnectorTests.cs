@@ -116,17 +116,18 @@ public sealed class ConnectorTests : IDisposable
     }
 
     [Fact]
-    public async Task Race_RelayThatNeverAnswers_DoesNotHoldPastTheTimeout()
+    public async Task Race_RelayThatNeverAnswers_FailsAtTheTimeout()
     {
         var silent = new TcpListener(IPAddress.Loopback, 0);   // connections wait in its backlog, unanswered
         silent.Start();
         var port = ((IPEndPoint)silent.LocalEndpoint).Port;
 
-        var link = await Connector.RaceAsync([
-            ("relay", "silent", TimeSpan.Zero, ct => Connector.ConnectRelayAsync("127.0.0.1", port, "token", false, ct)),
-        ], TimeSpan.FromSeconds(1), CancellationToken.None).WaitAsync(Loopback.Wait);
+        (string, string, TimeSpan, Func<CancellationToken, Task<Stream>>) attempt =
+            ("relay", "silent", TimeSpan.Zero, ct => Connector.ConnectRelayAsync("127.0.0.1", port, "token", false, ct));
 
-        Assert.Null(link);
+        await Assert.ThrowsAsync<IOException>(() => Connector.RaceAsync([attempt], TimeSpan.FromSeconds(1), CancellationToken.None).WaitAsync(Loopback.Wait));
+        // The caller's own cancellation is told apart from a lost race.
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => Connector.RaceAsync([attempt], Loopback.Wait, new CancellationToken(true)).WaitAsync(Loopback.Wait));
         silent.Stop();
     }
 }

@@ -184,4 +184,30 @@ public sealed class ViewerConnectionTests : IAsyncDisposable
         Assert.Equal(new HostNotice("hello", "Tekniku është lidhur."), await notice.Task.WaitAsync(Loopback.Wait));
         Assert.True(viewer.Mux.IsOpen);
     }
+
+    [Fact]
+    public async Task WaitingFileHandler_DoesNotHoldTheReader_AndGetsChunksInOrder()
+    {
+        var (host, connecting) = await StartAsync(Password, Password);
+        await host.AuthenticateAsync(_deadline.Token);
+        var viewer = await connecting;
+        _open.Add(viewer);
+        var userAnswered = new TaskCompletionSource();
+        var chunks = new List<string>();
+        var bothChunks = new TaskCompletionSource();
+        viewer.OnControl = m => { if (m is HostNotice) userAnswered.TrySetResult(); };
+        viewer.OnDataChannel = async (_, _, data) =>
+        {
+            await userAnswered.Task;   // the transfer waits on the user, who answers after the notice
+            chunks.Add(System.Text.Encoding.ASCII.GetString(data.Span));
+            if (chunks.Count == 2) bothChunks.TrySetResult();
+        };
+
+        await host.Mux.SendAsync(Channel.File, 1, "chunk-1"u8);
+        await host.Mux.SendAsync(Channel.File, 1, "chunk-2"u8);
+        await host.Mux.SendControl(new HostNotice("hello", "Tekniku është lidhur."));
+
+        await bothChunks.Task.WaitAsync(Loopback.Wait);
+        Assert.Equal(["chunk-1", "chunk-2"], chunks);
+    }
 }
