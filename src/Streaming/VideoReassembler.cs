@@ -12,9 +12,6 @@ namespace NorvoRio.Remote.Core.Streaming
         public readonly record struct CompleteFrame(
             uint FrameId, ReadOnlyMemory<byte> Data, bool KeyFrame, int Width, int Height, long CaptureUs);
 
-        private const int HeaderSize = 25;
-        private const int FlagKeyFrame = 1;
-
         private byte[] _buffer = new byte[256 * 1024];
         private uint _frameId;
         private int _received;
@@ -22,9 +19,9 @@ namespace NorvoRio.Remote.Core.Streaming
 
         public CompleteFrame? Push(ReadOnlySpan<byte> message)
         {
-            if (message.Length < HeaderSize) return null;
+            if (message.Length < VideoChunk.HeaderSize) return null;
             var h = VideoChunk.ReadHeader(message);
-            var data = message[HeaderSize..];
+            var data = message[VideoChunk.HeaderSize..];
             if (h.Total > 16 * 1024 * 1024) return null;       // guard against absurd frames
             if (h.Offset + data.Length > h.Total) return null; // guard against overrun
             if (h.Offset == 0)
@@ -47,7 +44,7 @@ namespace NorvoRio.Remote.Core.Streaming
             if (_received < h.Total) return null;
             _active = false;
             return new CompleteFrame(h.FrameId, _buffer.AsMemory(0, h.Total),
-                (h.Flags & FlagKeyFrame) != 0, h.Width, h.Height, h.CaptureUs);
+                (h.Flags & VideoChunk.FlagKey) != 0, h.Width, h.Height, h.CaptureUs);
         }
     }
 }

@@ -74,13 +74,13 @@ public sealed class VideoSender
         // The average frame size is an exponential moving average with weight 0.1 on the newest
         // frame.
         lock (_lock) { id = _nextId++; _avgFrameBytes = _avgFrameBytes * 0.9 + data.Length * 0.1; }
-        var chunk = new byte[25 + 32768];
-        for (var off = 0; off < data.Length; off += 32768)
+        var chunk = new byte[VideoChunk.HeaderSize + VideoChunk.MaxData];
+        for (var off = 0; off < data.Length; off += VideoChunk.MaxData)
         {
-            var n = Math.Min(32768, data.Length - off);
-            VideoChunk.WriteHeader(chunk, id, data.Length, off, keyFrame ? (byte)1 : (byte)0, width, height, captureUs);
-            data.AsSpan(off, n).CopyTo(chunk.AsSpan(25));
-            await _mux.SendAsync(Transport.Channel.Video, 0, chunk.AsSpan(0, 25 + n), SendPriority.Video, ct);
+            var n = Math.Min(VideoChunk.MaxData, data.Length - off);
+            VideoChunk.WriteHeader(chunk, id, data.Length, off, keyFrame ? VideoChunk.FlagKey : (byte)0, width, height, captureUs);
+            data.AsSpan(off, n).CopyTo(chunk.AsSpan(VideoChunk.HeaderSize));
+            await _mux.SendAsync(Transport.Channel.Video, 0, chunk.AsSpan(0, VideoChunk.HeaderSize + n), SendPriority.Video, ct);
         }
         // A frame is recorded in flight only after all its chunks are queued, so an ack arriving
         // before this point is ignored.

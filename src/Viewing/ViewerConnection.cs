@@ -129,7 +129,7 @@ public sealed class ViewerConnection : IAsyncDisposable
 
     private async Task AuthenticateAsync(string ticket, string? password, SecureSession tls, CancellationToken ct)
     {
-        await Wire.SendAuth(_mux, new AuthHello(1, ticket, password is not null));
+        await Wire.SendAuth(_mux, new AuthHello(ProtocolVersion.Current, ticket, password is not null));
         SrpAuth.Client? srp = null;
 
         while (true)
@@ -196,7 +196,7 @@ public sealed class ViewerConnection : IAsyncDisposable
                     // Acknowledge on the unreliable channel: a lost ACK delays the
                     // next one, it never demands resending, and skipping a frame
                     // acknowledgement costs less than stalling video behind it.
-                    Span<byte> ack = stackalloc byte[12];
+                    Span<byte> ack = stackalloc byte[FrameAck.Size];
                     // The 12-byte ack carries the frame id and the receive time in microseconds.
                     FrameAck.Write(ack, frame.FrameId, FrameAck.NowUs());
                     _mux.TrySend(Channel.Ack, 0, ack);
