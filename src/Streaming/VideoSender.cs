@@ -80,7 +80,7 @@ public sealed class VideoSender
             var n = Math.Min(VideoChunk.MaxData, data.Length - off);
             VideoChunk.WriteHeader(chunk, id, data.Length, off, keyFrame ? VideoChunk.FlagKey : (byte)0, width, height, captureUs);
             data.AsSpan(off, n).CopyTo(chunk.AsSpan(VideoChunk.HeaderSize));
-            await _mux.SendAsync(Transport.Channel.Video, 0, chunk.AsSpan(0, VideoChunk.HeaderSize + n), SendPriority.Video, ct);
+            await _mux.SendAsync(Channel.Video, 0, chunk.AsSpan(0, VideoChunk.HeaderSize + n), SendPriority.Video, ct);
         }
         // A frame is recorded in flight only after all its chunks are queued, so an ack arriving
         // before this point is ignored.

@@ -207,7 +207,7 @@ public static class Connector
                         && n.NetworkInterfaceType != NetworkInterfaceType.Loopback)
             .SelectMany(n => n.GetIPProperties().UnicastAddresses)
             .Select(u => u.Address)
-            .Where(a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork
+            .Where(a => a.AddressFamily == AddressFamily.InterNetwork
                         && !IPAddress.IsLoopback(a)
                         && !a.ToString().StartsWith("169.254."))
             .Distinct()

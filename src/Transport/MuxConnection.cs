@@ -80,11 +80,11 @@ public sealed class MuxConnection : IAsyncDisposable
         var buffer = ArrayPool<byte>.Shared.Rent(Math.Max(1, payload.Length));
         payload.CopyTo(buffer);
         var m = new OutMessage(channel, type, buffer, payload.Length, true);
-        var (q, _) = priority switch
+        var q = priority switch
         {
-            SendPriority.Video => (_video, 0),
-            SendPriority.Bulk => (_bulk, 0),
-            _ => (_high, 0),
+            SendPriority.Video => _video,
+            SendPriority.Bulk => _bulk,
+            _ => _high,
         };
         // The fast path avoids an async state machine when the queue has room. If the queue is
         // full, WriteSlow waits for space, which is the backpressure on the sender.
@@ -131,7 +131,8 @@ public sealed class MuxConnection : IAsyncDisposable
                 while (_high.Reader.TryRead(out var item)) { await WriteOne(item, header, ct); wrote = true; }
                 if (_video.Reader.TryRead(out var v)) { await WriteOne(v, header, ct); wrote = true; }
                 else if (_bulk.Reader.TryRead(out var bulk)) { await WriteOne(bulk, header, ct); wrote = true; }
-                else { if (wrote) await _stream.FlushAsync(ct); if (!wrote) await _signal.WaitAsync(ct); }
+                else if (wrote) await _stream.FlushAsync(ct);
+                else await _signal.WaitAsync(ct);
             }
         }
         catch (Exception e) when (e is OperationCanceledException or ObjectDisposedException) { Close(null); }

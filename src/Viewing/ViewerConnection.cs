@@ -1,3 +1,5 @@
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading.Channels;
 using NorvoRio.Remote.Core.Protocol;
 using NorvoRio.Remote.Core.Security;
@@ -29,7 +31,7 @@ public sealed class ViewerConnection : IAsyncDisposable
     /// deliberate not-enrolled direct path.
     /// </param>
     public static async Task<ViewerConnection> ConnectAsync(
-        Stream network, System.Security.Cryptography.X509Certificates.X509Certificate2 identity,
+        Stream network, X509Certificate2 identity,
         string ticket, string? password, byte[]? expectedHostCertHash, CancellationToken ct)
     {
         // Bounded: a peer that accepts the transport and then stalls inside TLS
@@ -47,7 +49,7 @@ public sealed class ViewerConnection : IAsyncDisposable
         try
         {
             if (expectedHostCertHash is not null
-                && !System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(expectedHostCertHash, tls.RemoteCertHash))
+                && !CryptographicOperations.FixedTimeEquals(expectedHostCertHash, tls.RemoteCertHash))
             {
                 // A successful handshake with the WRONG device. SecureChannel only
                 // proves *a* device; without this comparison anything on the relay
@@ -234,7 +236,7 @@ public sealed class ViewerConnection : IAsyncDisposable
                     var copy = data.ToArray();
                     _dataChannels = _dataChannels.ContinueWith(_ => Isolated(ch, type, copy).AsTask(), TaskScheduler.Default).Unwrap();
                 }
-                return ValueTask.CompletedTask;
+                break;
         }
         return ValueTask.CompletedTask;
     }
