@@ -41,14 +41,14 @@ public static class VideoChunk
     /// time at 17; 17 + 8 = 25 = HeaderSize. The span must hold at least 25 bytes. Width and height
     /// are cut to 16 bits, so 70000 would be written as 4464.
     /// </summary>
-    public static void WriteHeader(Span<byte> h, uint frameId, int total, int offset, byte flags, int w, int hgt, long captureUs)
+    public static void WriteHeader(Span<byte> h, uint frameId, int total, int offset, byte flags, int width, int height, long captureUs)
     {
         BinaryPrimitives.WriteUInt32LittleEndian(h, frameId);
         BinaryPrimitives.WriteUInt32LittleEndian(h[4..], (uint)total);
         BinaryPrimitives.WriteUInt32LittleEndian(h[8..], (uint)offset);
         h[12] = flags;
-        BinaryPrimitives.WriteUInt16LittleEndian(h[13..], (ushort)w);
-        BinaryPrimitives.WriteUInt16LittleEndian(h[15..], (ushort)hgt);
+        BinaryPrimitives.WriteUInt16LittleEndian(h[13..], (ushort)width);
+        BinaryPrimitives.WriteUInt16LittleEndian(h[15..], (ushort)height);
         BinaryPrimitives.WriteInt64LittleEndian(h[17..], captureUs);
     }
 
